@@ -1,0 +1,10 @@
+using Microsoft.Maui.Controls;
+
+namespace HydroPal.Views
+{
+    public enum ConfettiShape
+    {
+        Rectangle,
+        Circle
+    }
+}

@@ -46,4 +46,37 @@ namespace HydroPal.Models
         [JsonPropertyName("feelslike")]
         public int FeelsLike { get; set; }
     }
+
+    public class Location
+    {
+        [JsonPropertyName("name")]
+        public string Name { get; set; } = string.Empty;
+
+        [JsonPropertyName("country")]
+        public string Country { get; set; } = string.Empty;
+
+        [JsonPropertyName("region")]
+        public string Region { get; set; } = string.Empty;
+
+        [JsonPropertyName("lat")]
+        public string Latitude { get; set; } = string.Empty;
+
+        [JsonPropertyName("lon")]
+        public string Longitude { get; set; } = string.Empty;
+
+        [JsonPropertyName("localtime")]
+        public string LocalTime { get; set; } = string.Empty;
+    }
+
+    public class ErrorInfo
+    {
+        [JsonPropertyName("code")]
+        public int Code { get; set; }
+
+        [JsonPropertyName("type")]
+        public string Type { get; set; } = string.Empty;
+
+        [JsonPropertyName("info")]
+        public string Info { get; set; } = string.Empty;
+    }
 } 

@@ -1,7 +1,9 @@
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices.Sensors;
+#if ANDROID
 using Android.Locations;
 using Android.Content;
+#endif
 using Microsoft.Maui.Storage;
 
 namespace HydroPal.Services

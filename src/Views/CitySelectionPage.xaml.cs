@@ -158,11 +158,15 @@ public partial class CitySelectionPage : ContentPage
                     {
                         // Android-specific: this only opens the location source toggle; the app
                         // permission itself has to be granted elsewhere.
+#if ANDROID
                         var intent = new Android.Content.Intent(Android.Provider.Settings.ActionLocationSourceSettings);
                         // Starting an activity from the application context rather than an
                         // activity may throw on some Android versions without a new-task flag; the
                         // catch falls back to a manual instruction.
                         Android.App.Application.Context.StartActivity(intent);
+#else
+                        throw new PlatformNotSupportedException("Location settings open only on Android");
+#endif
                     }
                     catch (Exception settingsEx)
                     {

@@ -65,7 +65,7 @@ namespace HydroPal.Views
             }
 
             // Update user profile
-            _userService.UpdateUserProfile(BirthDatePicker.Date, height, weight, gender, waterGoal);
+            _userService.UpdateUserProfile(BirthDatePicker.Date ?? DateTime.Today, height, weight, gender, waterGoal);
 
             // Navigate to city selection
             await Shell.Current.GoToAsync("CitySelectionPage");

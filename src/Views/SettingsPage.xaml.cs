@@ -157,7 +157,7 @@ public partial class SettingsPage : ContentPage
         };
 
         _userService.UpdateUserProfile(
-            BirthDatePicker.Date,
+            BirthDatePicker.Date ?? DateTime.Today,
             height,
             weight,
             gender,

@@ -9,7 +9,8 @@ namespace HydroPal.Services
     public class WeatherService
     {
         private const string API_KEY = "YOUR_API_KEY";
-        private const string API_BASE_URL = "https://weather-proxy.example/current";
+        // WEATHER_API_URL, when set, points the service at another server (such as a local stand-in).
+        private static string API_BASE_URL => Environment.GetEnvironmentVariable("WEATHER_API_URL") ?? "https://weather-proxy.example/current";
         
         private readonly HttpClient _httpClient;
         

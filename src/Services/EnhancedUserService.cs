@@ -16,9 +16,10 @@ namespace HydroPal.Services
             _userDataService = userDataService;
             _weatherService = weatherService;
             // Blocks the constructor until loading finishes, so CurrentUser is set, or null,
-            // before any other member is used. Load errors are caught inside LoadUserAsync and
-            // never reach this call.
-            LoadUserAsync().Wait();
+            // before any other member is used. Task.Run moves the load off the calling thread, as
+            // in EnhancedWaterIntakeService, so that an await inside cannot need the blocked UI
+            // thread to resume. Load errors are caught inside LoadUserAsync and never reach this call.
+            Task.Run(LoadUserAsync).Wait();
         }
         
         /// <summary>

@@ -119,8 +119,10 @@ public partial class SettingsPage : ContentPage
     
     private void UpdateManualThemeControlState()
     {
-        // Enable or disable manual theme controls based on auto theme setting
+        // Enable or disable manual theme controls based on auto theme setting; the Dark Mode row's
+        // IsEnabled is bound to IsManualThemeEnabled, and a disabled row disables its switch too.
         DarkModeSwitch.IsEnabled = !IsAutoThemeEnabled;
+        OnPropertyChanged(nameof(IsManualThemeEnabled));
     }
 
     private void OnUpdateProfileClicked(object sender, EventArgs e)

@@ -208,6 +208,8 @@ sealed class UiThread : SynchronizationContext, IDispatcher
             try { result.SetResult(function()); }
             catch (Exception ex) { result.SetException(ex); }
         });
+        // A UI thread that does not answer is what a phone reports as "app not responding".
+        if (!result.Task.Wait(TimeSpan.FromSeconds(60))) throw new TimeoutException("The app is not responding");
         return result.Task.GetAwaiter().GetResult();
     }
 

@@ -120,7 +120,7 @@ sealed class UiThread : SynchronizationContext, IDispatcher
     private long _lastWork = Environment.TickCount64;
 
     /// <summary>The UI thread of the phone that runs now: MAUI's dispatcher for every thread.</summary>
-    public static UiThread? Current { get; private set; }
+    public static UiThread? Running { get; private set; }
 
     static UiThread() => DispatcherProvider.SetCurrent(new CurrentUiThread());
 
@@ -128,12 +128,12 @@ sealed class UiThread : SynchronizationContext, IDispatcher
     {
         _thread = new Thread(Run) { IsBackground = true, Name = "UI" };
         _thread.Start();
-        Current = this;
+        Running = this;
     }
 
     private sealed class CurrentUiThread : IDispatcherProvider
     {
-        public IDispatcher? GetForCurrentThread() => Current;
+        public IDispatcher? GetForCurrentThread() => Running;
     }
 
     public void Stop() => _queue.CompleteAdding();

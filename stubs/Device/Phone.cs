@@ -172,9 +172,8 @@ public sealed class Phone : IDisposable
     private string? Tap(string args)
     {
         var parts = args.Split(' ');
-        var n = 1;
-        if (parts.Length > 1 && int.TryParse(parts[^1], out n)) args = string.Join(' ', parts[..^1]);
-        else n = 1;
+        if (parts.Length < 2 || !int.TryParse(parts[^1], out var n)) n = 1;
+        else args = string.Join(' ', parts[..^1]);
         var button = Controls().OfType<Button>().Where(b => b.Text == args).Skip(n - 1).FirstOrDefault();
         if (button == null) return $"No button {args} on this screen";
         if (!button.IsEnabled) return $"{args} is disabled";

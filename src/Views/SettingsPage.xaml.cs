@@ -197,6 +197,11 @@ public partial class SettingsPage : ContentPage
     // Dark Mode switch handling
     private void OnDarkModeSwitchToggled(object sender, ToggledEventArgs e)
     {
+        // The switch is disabled while auto theme is on, so a toggle then is the page's own sync
+        // and must not turn auto theme off through SetDarkMode.
+        if (IsAutoThemeEnabled)
+            return;
+
         try 
         {
             // Update property value
@@ -252,8 +257,7 @@ public partial class SettingsPage : ContentPage
             
             // Refresh the dark mode switch to match the current theme
             IsDarkMode = _themeService.IsDarkMode;
-            // With auto theme on, the service decides dark mode. Syncing the switch here can raise
-            // OnDarkModeSwitchToggled, which writes that value back through SetDarkMode.
+            // With auto theme on, the service decides dark mode; OnDarkModeSwitchToggled ignores this sync.
             DarkModeSwitch.IsToggled = IsDarkMode;
         }
         catch (Exception ex)

@@ -77,6 +77,9 @@ public class SettingsTests : PhoneTest
         Assert.Equal(Color.FromRgb(200, 255, 255), Application.Current.Resources["HighContrastAccent"]);
         Assert.Contains("theme: Light", Do("set DarkModeSwitch off", "set TextContrastSlider 0"));
         Assert.Equal(Color.FromRgba(0, 0, 0, 0.7), Application.Current.Resources["Black"]);
+        Do("set DarkModeSwitch on", "set AutoThemeSwitch on");
+        Assert.Contains("theme: Dark", Do("theme dark")); // follows the system again
+        Assert.Contains("\"AutoTheme\":true", File.ReadAllText(Path.Combine(Data, "preferences.json")));
     }
 
     [Fact]

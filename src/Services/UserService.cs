@@ -72,6 +72,13 @@ namespace HydroPal.Services
                 user.DailyWaterGoal = dailyWaterGoal;
             }
 
+            // The saved city and weather-adjustment choice carry over to the new profile.
+            if (CurrentUser != null)
+            {
+                user.City = CurrentUser.City;
+                user.UseWeatherAdjustment = CurrentUser.UseWeatherAdjustment;
+            }
+
             SaveUser(user);
         }
 

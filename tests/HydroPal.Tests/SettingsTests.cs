@@ -20,7 +20,9 @@ public class SettingsTests : PhoneTest
         var screen = Do("set WeightEntry 80", "set DailyGoalEntry 2600", "set GenderPicker Female", "tap Update Profile");
 
         Assert.Contains("Profile updated successfully.", screen);
-        Assert.Contains("2,600 ml", Do("answer OK", "tab Home"));
+        var home = Do("answer OK", "tab Home");
+        Assert.Contains("London", home); // the city and weather adjustment are kept
+        Assert.Contains("2,700 ml", home);
     }
 
     [Fact]

@@ -93,7 +93,7 @@ namespace HydroPal.Services
                     foreach (var intake in intakesForDate)
                     {
                         // 使用新服务添加记录
-                        await _newWaterIntakeService.AddWaterIntakeAsync(intake.Amount, intake.Note);
+                        await _newWaterIntakeService.AddWaterIntakeAsync(intake.Amount, intake.Note, intake.Timestamp);
                         migratedCount++;
                     }
                 }
@@ -102,9 +102,9 @@ namespace HydroPal.Services
             }
             catch (Exception ex)
             {
-                // Errors are logged and swallowed, so MigrateAllDataAsync still reports success if
-                // the intake copy fails partway.
+                // Rethrown so MigrateAllDataAsync reports failure if the intake copy fails partway.
                 System.Console.WriteLine("Error migrating water intake records: " + ex.Message);
+                throw;
             }
         }
         

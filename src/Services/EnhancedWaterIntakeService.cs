@@ -27,11 +27,11 @@ namespace HydroPal.Services
         /// <summary>
         /// 添加活动水分记录
         /// </summary>
-        public async Task AddWaterIntakeAsync(double amount, string note = "")
+        public async Task AddWaterIntakeAsync(double amount, string note = "", DateTime? timestamp = null)
         {
             // New records go straight to the data service and the cache is reloaded afterwards, so
             // new records never pass through the cache.
-            await _userDataService.AddWaterIntakeAsync(amount, note);
+            await _userDataService.AddWaterIntakeAsync(amount, note, timestamp);
             
             // 刷新缓存
             _waterIntakes = await _userDataService.LoadWaterIntakeDataAsync();

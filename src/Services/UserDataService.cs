@@ -124,7 +124,7 @@ namespace HydroPal.Services
         /// <summary>
         /// 从本地文件加载水摄入记录
         /// </summary>
-        public async Task<List<WaterIntake>> LoadWaterIntakeDataAsync()
+        public async Task<List<WaterIntake>> LoadWaterIntakeDataAsync(bool throwOnError = false)
         {
             try
             {
@@ -153,8 +153,9 @@ namespace HydroPal.Services
             catch (Exception ex)
             {
                 Console.WriteLine($"Error loading water intake records: {ex.Message}");
-                // A corrupt file yields an empty list, and the next add will then overwrite that
-                // file with only the new record.
+                // A corrupt file yields an empty list for reading; an add asks for the error
+                // instead, so it never overwrites that file with only the new record.
+                if (throwOnError) throw;
                 return new List<WaterIntake>();
             }
         }
@@ -162,15 +163,17 @@ namespace HydroPal.Services
         /// <summary>
         /// 添加新的水摄入记录
         /// </summary>
-        public async Task AddWaterIntakeAsync(double amount, string note = "")
+        public async Task AddWaterIntakeAsync(double amount, string note = "", DateTime? timestamp = null)
         {
             try
             {
                 // This is a read, modify and write of the whole file, so two concurrent adds can
                 // lose one of the records.
-                var intakes = await LoadWaterIntakeDataAsync();
+                var intakes = await LoadWaterIntakeDataAsync(throwOnError: true);
 
                 var newIntake = new WaterIntake(amount, note);
+                // A record copied from elsewhere keeps its own time.
+                if (timestamp.HasValue) newIntake.Timestamp = timestamp.Value;
                 intakes.Add(newIntake);
 
                 await SaveWaterIntakeDataAsync(intakes);

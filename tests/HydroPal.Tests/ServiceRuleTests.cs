@@ -76,6 +76,22 @@ public class ServiceRuleTests : PhoneTest
     }
 
     [Fact]
+    public async Task MigrationOntoACorruptIntakeFileFailsAndKeepsTheFile()
+    {
+        new UserService(new WeatherService()).UpdateUserProfile(new DateTime(1990, 1, 1), 180, 70, Gender.Male);
+        Preferences.Set("water_intake_data", JsonSerializer.Serialize(IntakesDaysAgo((1, 700))));
+        File.WriteAllText(UserDataFile("water_intake_data.json"), "{corrupt");
+        var files = new UserDataService();
+        var migration = new DataMigrationService(new UserService(new WeatherService()), new WaterIntakeService(),
+            new EnhancedUserService(files, new WeatherService()), new EnhancedWaterIntakeService(files));
+
+        var (success, _) = await migration.MigrateAllDataAsync();
+
+        Assert.False(success);
+        Assert.Equal("{corrupt", File.ReadAllText(UserDataFile("water_intake_data.json")));
+    }
+
+    [Fact]
     public async Task SummariesFromTheDataFilesCountTheirDays()
     {
         var files = new UserDataService();

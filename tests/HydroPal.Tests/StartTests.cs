@@ -45,5 +45,6 @@ public class StartTests : PhoneTest
         Assert.Equal(60, migratedUser.Weight);
         var migratedIntakes = JsonSerializer.Deserialize<List<WaterIntake>>(File.ReadAllText(UserDataFile("water_intake_data.json")))!;
         Assert.Equal(new[] { "ten days ago", "today" }, migratedIntakes.Select(i => i.Note).Order());
+        Assert.Equal(DateTime.Today.AddDays(-10), migratedIntakes.Single(i => i.Note == "ten days ago").Timestamp.Date);
     }
 }

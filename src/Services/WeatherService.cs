@@ -33,7 +33,7 @@ namespace HydroPal.Services
                 cts.CancelAfter(TimeSpan.FromSeconds(10)); // 10 second timeout
                 
                 // Make the request
-                var response = await _httpClient.GetAsync(url, cts.Token);
+                using var response = await _httpClient.GetAsync(url, cts.Token);
                 Console.WriteLine($"API response status code: {response.StatusCode}");
                 
                 // Process successful responses
@@ -64,12 +64,12 @@ namespace HydroPal.Services
                             return null;
                         }
                         
-                        // Check if HTTPS is restricted and try with HTTP
+                        // Check if HTTPS is restricted and try the fallback
                         if (weatherData.HasError && 
                             weatherData.Error?.Code == 105 && 
                             weatherData.Error?.Type == "https_access_restricted")
                         {
-                            Console.WriteLine("HTTPS access is restricted on the free plan. Switching to HTTP.");
+                            Console.WriteLine("HTTPS access is restricted on the free plan. Trying the fallback endpoint.");
                             return await GetWeatherByCoordinatesWithHttpAsync(latitude, longitude);
                         }
                         
@@ -108,18 +108,18 @@ namespace HydroPal.Services
             }
         }
         
-        // Fallback method to try with HTTP instead of HTTPS
+        // Fallback method, asked at the API's own endpoint; the key is never sent over plain HTTP
         private async Task<WeatherData?> GetWeatherByCoordinatesWithHttpAsync(double latitude, double longitude)
         {
             try
             {
-                // Use HTTP endpoint as fallback
-                string url = $"http://api.weatherstack.com/current?access_key={API_KEY}&query={latitude},{longitude}";
+                // Use the API's own HTTPS endpoint as fallback
+                string url = $"https://api.weatherstack.com/current?access_key={API_KEY}&query={latitude},{longitude}";
                 
                 Console.WriteLine($"Trying HTTP fallback: {url.Replace(API_KEY, "***")}");
                 
                 // Make the request without a timeout
-                var response = await _httpClient.GetAsync(url);
+                using var response = await _httpClient.GetAsync(url);
                 
                 Console.WriteLine($"HTTP API response status code: {response.StatusCode}");
                 
@@ -204,7 +204,7 @@ namespace HydroPal.Services
                 cts.CancelAfter(TimeSpan.FromSeconds(10)); // 10 second timeout
                 
                 // Make the request
-                var response = await _httpClient.GetAsync(url, cts.Token);
+                using var response = await _httpClient.GetAsync(url, cts.Token);
                 
                 // Process successful responses
                 if (response.IsSuccessStatusCode)
@@ -230,12 +230,12 @@ namespace HydroPal.Services
                             return null;
                         }
                         
-                        // Check if HTTPS is restricted and try with HTTP
+                        // Check if HTTPS is restricted and try the fallback
                         if (weatherData.HasError && 
                             weatherData.Error?.Code == 105 && 
                             weatherData.Error?.Type == "https_access_restricted")
                         {
-                            Console.WriteLine("HTTPS access is restricted on the free plan. Switching to HTTP.");
+                            Console.WriteLine("HTTPS access is restricted on the free plan. Trying the fallback endpoint.");
                             return await GetWeatherByCityWithHttpAsync(city);
                         }
                         
@@ -278,13 +278,13 @@ namespace HydroPal.Services
         {
             try
             {
-                // Use HTTP endpoint as fallback
-                string url = $"http://api.weatherstack.com/current?access_key=YOUR_API_KEY&query={Uri.EscapeDataString(city)}";
+                // Use the API's own HTTPS endpoint as fallback
+                string url = $"https://api.weatherstack.com/current?access_key={API_KEY}&query={Uri.EscapeDataString(city)}";
                 
                 Console.WriteLine($"Trying HTTP fallback: {url.Replace(API_KEY, "***")}");
                 
                 // Make the request without a timeout
-                var response = await _httpClient.GetAsync(url);
+                using var response = await _httpClient.GetAsync(url);
                 
                 if (response.IsSuccessStatusCode)
                 {

@@ -160,9 +160,9 @@ public partial class CitySelectionPage : ContentPage
                         // permission itself has to be granted elsewhere.
 #if ANDROID
                         var intent = new Android.Content.Intent(Android.Provider.Settings.ActionLocationSourceSettings);
-                        // Starting an activity from the application context rather than an
-                        // activity may throw on some Android versions without a new-task flag; the
-                        // catch falls back to a manual instruction.
+                        // Starting an activity from the application context, rather than an
+                        // activity, needs the new-task flag.
+                        intent.AddFlags(Android.Content.ActivityFlags.NewTask);
                         Android.App.Application.Context.StartActivity(intent);
 #else
                         throw new PlatformNotSupportedException("Location settings open only on Android");
@@ -231,7 +231,7 @@ public partial class CitySelectionPage : ContentPage
             SaveButton.IsEnabled = false;
             
             // Create a cancellation token with a timeout
-            var cts = new CancellationTokenSource();
+            using var cts = new CancellationTokenSource();
             // Like the location timeout, this only abandons the wait; the city request itself is
             // not cancelled.
             cts.CancelAfter(TimeSpan.FromSeconds(15)); // 15 seconds timeout

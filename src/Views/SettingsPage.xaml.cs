@@ -171,6 +171,9 @@ public partial class SettingsPage : ContentPage
 
     private void OnUpdateRemindersClicked(object sender, EventArgs e)
     {
+        // Hides an earlier error, as Update Profile does.
+        ErrorLabel.IsVisible = false;
+
         // Equal times are rejected, and so is a window that crosses midnight, such as 22:00 to
         // 06:00, because StartTime is not below EndTime.
         if (StartTime >= EndTime)

@@ -247,7 +247,7 @@ public partial class ThemeService
             Color accentColor = Color.FromRgb(
                 (int)Math.Min(255, 0 + (factor * 200)),
                 (int)Math.Min(255, 200 + (factor * 55)),
-                Math.Min(255, 255)
+                255
             );
 
             // These keys are overwritten in application resources, so views must use dynamic

@@ -356,17 +356,13 @@ namespace HydroPal.Services
             weatherData.Location.LocalTime ??= string.Empty;
             
             // Ensure Current properties are initialized
-            weatherData.Current.Temperature = weatherData.Current.Temperature;
             weatherData.Current.WeatherIcons ??= Array.Empty<string>();
             weatherData.Current.WeatherDescriptions ??= Array.Empty<string>();
-            weatherData.Current.Humidity = weatherData.Current.Humidity;
-            weatherData.Current.FeelsLike = weatherData.Current.FeelsLike;
             weatherData.Current.IsDay ??= string.Empty;
             
             // Ensure Error properties are initialized
             if (weatherData.Error != null)
             {
-                weatherData.Error.Code = weatherData.Error.Code;
                 weatherData.Error.Type ??= string.Empty;
                 weatherData.Error.Info ??= string.Empty;
             }

@@ -70,7 +70,7 @@ namespace HydroPal.Services
                             weatherData.Error?.Type == "https_access_restricted")
                         {
                             Console.WriteLine("HTTPS access is restricted on the free plan. Trying the fallback endpoint.");
-                            return await GetWeatherByCoordinatesWithHttpAsync(latitude, longitude);
+                            return await GetWeatherByCoordinatesFallbackAsync(latitude, longitude);
                         }
                         
                         if (weatherData.HasError)
@@ -109,19 +109,19 @@ namespace HydroPal.Services
         }
         
         // Fallback method, asked at the API's own endpoint; the key is never sent over plain HTTP
-        private async Task<WeatherData?> GetWeatherByCoordinatesWithHttpAsync(double latitude, double longitude)
+        private async Task<WeatherData?> GetWeatherByCoordinatesFallbackAsync(double latitude, double longitude)
         {
             try
             {
                 // Use the API's own HTTPS endpoint as fallback
                 string url = $"https://api.weatherstack.com/current?access_key={API_KEY}&query={latitude},{longitude}";
                 
-                Console.WriteLine($"Trying HTTP fallback: {url.Replace(API_KEY, "***")}");
+                Console.WriteLine($"Trying fallback: {url.Replace(API_KEY, "***")}");
                 
                 // Make the request without a timeout
                 using var response = await _httpClient.GetAsync(url);
                 
-                Console.WriteLine($"HTTP API response status code: {response.StatusCode}");
+                Console.WriteLine($"Fallback API response status code: {response.StatusCode}");
                 
                 if (response.IsSuccessStatusCode)
                 {
@@ -130,12 +130,12 @@ namespace HydroPal.Services
                     if (!string.IsNullOrEmpty(content))
                     {
                         var shortContent = content.Length > 500 ? content.Substring(0, 500) + "..." : content;
-                        Console.WriteLine($"HTTP API response (truncated): {shortContent}");
+                        Console.WriteLine($"Fallback API response (truncated): {shortContent}");
                     }
                     
                     if (string.IsNullOrEmpty(content))
                     {
-                        Console.WriteLine("Empty response content from HTTP request");
+                        Console.WriteLine("Empty response content from fallback request");
                         return null;
                     }
                     
@@ -152,7 +152,7 @@ namespace HydroPal.Services
                         
                         if (weatherData.HasError)
                         {
-                            Console.WriteLine($"API error from HTTP request: Code={weatherData.Error?.Code}, Type={weatherData.Error?.Type}, Info={weatherData.Error?.Info}");
+                            Console.WriteLine($"API error from fallback request: Code={weatherData.Error?.Code}, Type={weatherData.Error?.Type}, Info={weatherData.Error?.Info}");
                             return null;
                         }
                         
@@ -160,27 +160,27 @@ namespace HydroPal.Services
                         EnsureWeatherDataPropertiesInitialized(weatherData);
                         
                         // Log successful data retrieval
-                        Console.WriteLine($"Successfully retrieved weather data via HTTP for {weatherData.Location?.Name ?? "Unknown location"}");
+                        Console.WriteLine($"Successfully retrieved weather data via fallback for {weatherData.Location?.Name ?? "Unknown location"}");
                         Console.WriteLine($"Temperature: {weatherData.Current?.Temperature}°C, Humidity: {weatherData.Current?.Humidity}%");
                         
                         return weatherData;
                     }
                     catch (JsonException ex)
                     {
-                        Console.WriteLine($"JSON parsing error from HTTP request: {ex.Message}");
+                        Console.WriteLine($"JSON parsing error from fallback request: {ex.Message}");
                         Console.WriteLine($"JSON content that failed to parse: {content}");
                         return null;
                     }
                 }
                 else
                 {
-                    Console.WriteLine($"HTTP API request failed with status code: {response.StatusCode}");
+                    Console.WriteLine($"Fallback API request failed with status code: {response.StatusCode}");
                     return null;
                 }
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"Error fetching weather data with HTTP: {ex.GetType().Name} - {ex.Message}");
+                Console.WriteLine($"Error fetching weather data from fallback: {ex.GetType().Name} - {ex.Message}");
                 if (ex.InnerException != null)
                 {
                     Console.WriteLine($"Inner exception: {ex.InnerException.Message}");
@@ -236,7 +236,7 @@ namespace HydroPal.Services
                             weatherData.Error?.Type == "https_access_restricted")
                         {
                             Console.WriteLine("HTTPS access is restricted on the free plan. Trying the fallback endpoint.");
-                            return await GetWeatherByCityWithHttpAsync(city);
+                            return await GetWeatherByCityFallbackAsync(city);
                         }
                         
                         if (weatherData.HasError)
@@ -274,14 +274,14 @@ namespace HydroPal.Services
             }
         }
         
-        private async Task<WeatherData?> GetWeatherByCityWithHttpAsync(string city)
+        private async Task<WeatherData?> GetWeatherByCityFallbackAsync(string city)
         {
             try
             {
                 // Use the API's own HTTPS endpoint as fallback
                 string url = $"https://api.weatherstack.com/current?access_key={API_KEY}&query={Uri.EscapeDataString(city)}";
                 
-                Console.WriteLine($"Trying HTTP fallback: {url.Replace(API_KEY, "***")}");
+                Console.WriteLine($"Trying fallback: {url.Replace(API_KEY, "***")}");
                 
                 // Make the request without a timeout
                 using var response = await _httpClient.GetAsync(url);
@@ -289,11 +289,11 @@ namespace HydroPal.Services
                 if (response.IsSuccessStatusCode)
                 {
                     var content = await response.Content.ReadAsStringAsync();
-                    Console.WriteLine($"HTTP API response: {content}");
+                    Console.WriteLine($"Fallback API response: {content}");
                     
                     if (string.IsNullOrEmpty(content))
                     {
-                        Console.WriteLine("Empty response content from HTTP request");
+                        Console.WriteLine("Empty response content from fallback request");
                         return null;
                     }
                     
@@ -310,7 +310,7 @@ namespace HydroPal.Services
                         
                         if (weatherData.HasError)
                         {
-                            Console.WriteLine($"API error from HTTP request: {weatherData.Error?.Info}");
+                            Console.WriteLine($"API error from fallback request: {weatherData.Error?.Info}");
                             return null;
                         }
                         
@@ -321,19 +321,19 @@ namespace HydroPal.Services
                     }
                     catch (JsonException ex)
                     {
-                        Console.WriteLine($"JSON parsing error from HTTP request: {ex.Message}");
+                        Console.WriteLine($"JSON parsing error from fallback request: {ex.Message}");
                         return null;
                     }
                 }
                 else
                 {
-                    Console.WriteLine($"HTTP API request failed with status code: {response.StatusCode}");
+                    Console.WriteLine($"Fallback API request failed with status code: {response.StatusCode}");
                     return null;
                 }
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"Error fetching weather data with HTTP: {ex.Message}");
+                Console.WriteLine($"Error fetching weather data from fallback: {ex.Message}");
                 return null;
             }
         }
